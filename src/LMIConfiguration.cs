@@ -61,11 +61,11 @@ namespace EvnoVan
 
             // A missing value yields the default of 1, so asking is on by default, and any value
             // above zero counts as true. If the key itself is absent, GetValue returns null and
-            // the int cast throws, which this method does not catch.
-            int val = (int)Registry.GetValue(regPath, "askBeforeDownload", 1);
+            // the same defaults apply.
+            int val = (int)(Registry.GetValue(regPath, "askBeforeDownload", 1) ?? 1);
             askBeforeDownloading = (val > 0);
 
-            val = (int)Registry.GetValue(regPath, "connectWhenRoaming", 0);
+            val = (int)(Registry.GetValue(regPath, "connectWhenRoaming", 0) ?? 0);
             connectWhenRoaming = (val > 0);
             Util.Trace("InitLMIConfiguration - EXIT");
         }
