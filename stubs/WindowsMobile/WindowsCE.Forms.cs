@@ -2,7 +2,9 @@
 // A MessageWindow is a UDP socket on 127.0.0.1; its Hwnd is the socket's port. PostMessage sends
 // msg, wParam and lParam to the port in m.HWnd, so messages pass between processes as on the device.
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -46,6 +48,7 @@ namespace Microsoft.WindowsCE.Forms
 
         public static void PostMessage(ref Message m)
         {
+            SyncRegistry(false);
             MemoryStream data = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(data);
             writer.Write(m.Msg);
@@ -66,6 +69,38 @@ namespace Microsoft.WindowsCE.Forms
             socket.Close();
         }
 
+        /// <summary>
+        /// The device has one registry for all its programs; Mono keeps each key's values cached in
+        /// the process and writes changes back seconds later. When a message goes out or comes in,
+        /// this process's changes are written back; when one comes in, its cache is dropped too.
+        /// So both sides of a message see the same registry.
+        /// </summary>
+        private static void SyncRegistry(bool dropCache)
+        {
+            Type handlers = typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            if (handlers == null)
+            {
+                return; // not Mono: the registry is shared already
+            }
+            const BindingFlags any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            lock (handlers)
+            {
+                Hashtable byDir = (Hashtable)handlers.GetField("dir_to_handler", any).GetValue(null);
+                foreach (object handler in byDir.Values)
+                {
+                    if ((bool)handlers.GetField("dirty", any).GetValue(handler))
+                    {
+                        handlers.GetMethod("Flush", any).Invoke(handler, null);
+                    }
+                }
+                if (dropCache)
+                {
+                    byDir.Clear();
+                    ((Hashtable)handlers.GetField("key_to_handler", any).GetValue(null)).Clear();
+                }
+            }
+        }
+
         private void Receive()
         {
             while (true)
@@ -80,6 +115,7 @@ namespace Microsoft.WindowsCE.Forms
                 {
                     return; // closed
                 }
+                SyncRegistry(true);
                 BinaryReader reader = new BinaryReader(new MemoryStream(data));
                 Message m = Message.Create(Hwnd, reader.ReadInt32(), new IntPtr(reader.ReadInt64()), new IntPtr(reader.ReadInt64()));
                 if (context != null)
