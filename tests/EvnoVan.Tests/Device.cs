@@ -1,6 +1,7 @@
 // Test helpers: the device's state (this machine's root and Mono's registry), the updater service
 // stand-in as its own process, and EvnoVan started through its entry point and used as a user does.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -21,10 +22,14 @@ namespace EvnoVan.Tests
         public readonly string ServerFolder = Path.Combine(Path.GetTempPath(), "evnovan-servers");
         private Process service;
         private readonly List<string> serviceOutput = new List<string>();
-        private Thread app;
+
+        private static readonly string SystemPath = Environment.GetEnvironmentVariable("PATH");
 
         public Device()
         {
+            // stubs/ holds the device's CAB installer, wceload.exe, started by name.
+            string stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Device).Assembly.Location), "../../../../../stubs"));
+            Environment.SetEnvironmentVariable("PATH", stubs + ":" + SystemPath);
             foreach (string dir in new[] { "/EvnoVan", "/Windows", "/My Documents", "/Program Files", ServerFolder })
             {
                 if (Directory.Exists(dir))
@@ -44,17 +49,27 @@ namespace EvnoVan.Tests
                 .SetValue(null, new AutoResetEvent(false));
         }
 
+        public static void RemoveInstaller()
+        {
+            Environment.SetEnvironmentVariable("PATH", SystemPath);
+        }
+
         public void Dispose()
         {
-            // What a failed test left open; a form whose thread has ended takes no Invoke.
+            // The controller's last steps first, then what a failed test left open; a form whose
+            // thread has ended takes no Invoke.
+            foreach (MainFormNoTouch main in OpenForms().OfType<MainFormNoTouch>())
+            {
+                for (int wait = 0; wait < 100 && main.progressDialogForm.Visible; wait++)
+                {
+                    Thread.Sleep(100);
+                }
+            }
             foreach (Form form in OpenForms().Where(f => f.Visible).OrderBy(f => f is MainFormNoTouch))
             {
                 try { form.BeginInvoke(new Action(form.Close)); } catch (Exception) { }
             }
-            if (app != null)
-            {
-                app.Join(10000);
-            }
+            AppEnded(10);
             if (service != null && !service.HasExited)
             {
                 service.Kill();
@@ -114,18 +129,41 @@ namespace EvnoVan.Tests
             }
         }
 
+        // Mono's WinForms posts every SynchronizationContext callback to a control made on the first
+        // UI thread, so each start of EvnoVan in this process runs on that one thread.
+        private static readonly BlockingCollection<Action> uiWork = StartUiThread();
+        private readonly ManualResetEvent appEnded = new ManualResetEvent(false);
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> work = new BlockingCollection<Action>();
+            Thread ui = new Thread(() =>
+            {
+                foreach (Action action in work.GetConsumingEnumerable())
+                {
+                    try { action(); } catch (Exception) { } // the test that started it fails on its own
+                }
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            return work;
+        }
+
         /// <summary>Starts EvnoVan through its entry point, as the device starts it.</summary>
         public void StartApp()
         {
-            app = new Thread(() => typeof(MainFormNoTouch).Assembly.EntryPoint.Invoke(null, null));
-            app.SetApartmentState(ApartmentState.STA);
-            app.IsBackground = true;
-            app.Start();
+            appEnded.Reset();
+            uiWork.Add(() =>
+            {
+                typeof(MainFormNoTouch).Assembly.EntryPoint.Invoke(null, null);
+                appEnded.Set();
+            });
         }
 
         public bool AppEnded(int seconds = 20)
         {
-            return app.Join(seconds * 1000);
+            return appEnded.WaitOne(seconds * 1000);
         }
 
         public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
@@ -189,7 +227,10 @@ namespace EvnoVan.Tests
 
         public static T Find<T>(Form form, string name) where T : Control
         {
-            return (T)form.Controls.Find(name, true)[0];
+            // on the form's thread: Mono's control collections are not safe to read from another
+            T found = null;
+            On(form, () => found = (T)form.Controls.Find(name, true)[0]);
+            return found;
         }
 
         /// <summary>Waits for a message box, answers it and returns its text.</summary>
