@@ -132,7 +132,7 @@ namespace EvnoVan.Tests
         // Mono's WinForms posts every SynchronizationContext callback to a control made on the first
         // UI thread, so each start of EvnoVan in this process runs on that one thread.
         private static readonly BlockingCollection<Action> uiWork = StartUiThread();
-        private readonly ManualResetEvent appEnded = new ManualResetEvent(false);
+        private readonly ManualResetEvent appEnded = new ManualResetEvent(true); // no app started yet
 
         private static BlockingCollection<Action> StartUiThread()
         {

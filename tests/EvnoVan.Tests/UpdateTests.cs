@@ -10,19 +10,19 @@ namespace EvnoVan.Tests
     /// <summary>Installing and updating apps through the updater service stand-in, answered as a user does.</summary>
     public class UpdateTests
     {
-        private static string Text(string resource, string name)
+        public static string Text(string resource, string name)
         {
             return String.Format(resource, name);
         }
 
         /// <summary>The server apps.example offers Sample App in this version; it installs one file.</summary>
-        private static void OfferSample(Device device, string version, string issuer = null)
+        public static void OfferSample(Device device, string version, string issuer = null)
         {
             device.Offer("apps.example", "sample", "AppName=Sample App\nVersion=" + version + (issuer == null ? "" : "\nIssuer=" + issuer),
                 "Program Files/Sample App/" + version + ".txt");
         }
 
-        private static MainFormNoTouch StartWithSample(Device device, int pollSeconds = 0)
+        public static MainFormNoTouch StartWithSample(Device device, int pollSeconds = 0)
         {
             Device.AddApp("sample.properties", "Sample App", "1.0", "apps.example");
             device.StartService(pollSeconds);
