@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -7,13 +8,42 @@ using static EvnoVan.Tests.UpdateTests;
 
 namespace EvnoVan.Tests
 {
-    /// <summary>The update jobs' other branches: roaming, cancel, service-initiated, install failure.</summary>
+    /// <summary>The update jobs' other branches: trust, roaming, cancel, service-initiated, install failure.</summary>
     public class BranchTests
     {
         private static void AssertUpdateDeferred(Device device)
         {
             Assert.Equal(Text(Properties.Resources.UpdateInADay, "Sample App"), Device.Answer(DialogResult.OK));
             Device.WaitFor(() => device.ServiceSaid("check sample.properties again in 86400000 ms"), "the deferred check");
+        }
+
+        private static string Untrusted(string issuer)
+        {
+            return String.Format(Properties.Resources.UntrustedCert, issuer, "\r\n\r\n");
+        }
+
+        [Fact]
+        public void AnUntrustedIssuerIsAskedAboutAtTheCheckAndAtTheDownload()
+        {
+            using (Device device = new Device())
+            {
+                OfferSample(device, "2.0", "CA One");
+                MainFormNoTouch main = StartWithSample(device);
+                Device.Click(main, 0, 0);
+                Assert.Equal(Untrusted("CA One"), Device.Answer(DialogResult.No));
+                Thread.Sleep(1000); // the controller's job ends
+                Assert.False(device.ServiceSaid("message 1027"));
+                Device.Click(main, 0, 0);
+                Assert.Equal(Untrusted("CA One"), Device.Answer(DialogResult.Yes));
+                // the server's certificate changes before the download
+                Assert.Equal(Text(Properties.Resources.DownloadAndInstallUpdateQuery, "Sample App"),
+                    Device.Answer(DialogResult.Yes, () => OfferSample(device, "2.0", "CA Two")));
+                Assert.Equal(new[] { "CA One" }, Util.getTrustedIssuer());
+                Assert.Equal(Untrusted("CA Two"), Device.Answer(DialogResult.Yes));
+                Assert.Equal(Text(Properties.Resources.UpdateReadyForInstall, "Sample App"), Device.Answer(DialogResult.OK));
+                Assert.Equal(new[] { "CA Two", "CA One" }, Util.getTrustedIssuer());
+                Device.AssertListed(main, "Sample App 2.0");
+            }
         }
 
         [Fact]
@@ -66,7 +96,7 @@ namespace EvnoVan.Tests
         }
 
         [Fact]
-        public void AnInstallerThatCannotStartIsRetriedThenTheUpdateDeferred()
+        public void AnInstallerThatCannotStartIsRetriedThenTheUpdateDeferredOrTheNewAppDropped()
         {
             using (Device device = new Device())
             {
@@ -81,6 +111,18 @@ namespace EvnoVan.Tests
                 Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.OK));
                 Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Cancel));
                 AssertUpdateDeferred(device);
+                Device.AssertListed(main, "Sample App 1.0");
+
+                // a new app that can't be installed is not kept
+                device.Offer("new.example", "notes", "AppName=Notes\nVersion=1.0", "Program Files/Notes/1.0.txt");
+                Device.Click(main, 0, 2);
+                EnterServer("http://new.example/");
+                Device.Answer(DialogResult.Yes);
+                Device.Answer(DialogResult.OK); // ready for install
+                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.OK));
+                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Cancel));
+                Device.WaitFor(() => !File.Exists("/EvnoVan/appConfig/notes.properties"), "the new app's file to go");
+                Device.Click(Device.Wait<AppSettingsForm>(), 1);
                 Device.AssertListed(main, "Sample App 1.0");
             }
         }

@@ -236,12 +236,13 @@ namespace EvnoVan.Tests
             return found;
         }
 
-        /// <summary>Waits for a message box, answers it and returns its text.</summary>
-        public static string Answer(DialogResult answer, int seconds = 30)
+        /// <summary>Waits for a message box, does what comes before the answer, answers it and returns its text.</summary>
+        public static string Answer(DialogResult answer, Action before = null, int seconds = 30)
         {
             Form box = null;
             WaitFor(() => (box = OpenForms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, "a message box", seconds);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            before?.Invoke();
             On(box, () => box.DialogResult = answer);
             WaitFor(() => !OpenForms().Contains(box), "the message box to close");
             return text;

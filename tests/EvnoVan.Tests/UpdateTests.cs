@@ -32,7 +32,7 @@ namespace EvnoVan.Tests
             return main;
         }
 
-        private static AppSettingsForm EnterServer(string address)
+        public static AppSettingsForm EnterServer(string address)
         {
             AppSettingsForm appSettings = Device.Wait<AppSettingsForm>();
             Device.On(appSettings, () =>
