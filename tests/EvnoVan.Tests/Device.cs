@@ -237,10 +237,10 @@ namespace EvnoVan.Tests
         }
 
         /// <summary>Waits for a message box, does what comes before the answer, answers it and returns its text.</summary>
-        public static string Answer(DialogResult answer, Action before = null, int seconds = 30)
+        public static string Answer(DialogResult answer, Action before = null)
         {
             Form box = null;
-            WaitFor(() => (box = OpenForms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, "a message box", seconds);
+            WaitFor(() => (box = OpenForms().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, "a message box");
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             before?.Invoke();
             On(box, () => box.DialogResult = answer);
