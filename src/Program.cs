@@ -11,7 +11,12 @@ namespace EvnoVan
         [STAThread]
         static void Main()
         {
-            Application.Run(new MainFormNoTouch());
+            MainFormNoTouch mainForm = new MainFormNoTouch();
+            // Create the window before it is shown: Mono raises Load while creating the window and
+            // only then records the thread that owns it, so the controller's Invoke calls made during
+            // the first start's Load would otherwise run on the controller's own thread.
+            IntPtr handle = mainForm.Handle;
+            Application.Run(mainForm);
         }
     }
 }

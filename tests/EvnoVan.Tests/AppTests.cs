@@ -188,7 +188,8 @@ namespace EvnoVan.Tests
                 Device.Click(main, 1);
                 Assert.True(device.AppEnded());
                 device.StartApp();
-                Device.AssertListed(Device.Wait<MainFormNoTouch>());
+                Device.Click(Device.Wait<TextBoxForm>(), 0); // the welcome: no app is left
+                Assert.True(device.AppEnded());
                 Assert.False(File.Exists("/EvnoVan/appConfig/traveler.properties"));
             }
         }

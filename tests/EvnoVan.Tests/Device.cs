@@ -156,10 +156,7 @@ namespace EvnoVan.Tests
             appEnded.Reset();
             uiWork.Add(() =>
             {
-                // Under Mono, a main window closed in its Load event throws in XplatUIX11.SetMenu: the program
-                // has ended all the same, but the quit message it posted must not end the next start's dialogs.
                 try { typeof(MainFormNoTouch).Assembly.EntryPoint.Invoke(null, null); }
-                catch (TargetInvocationException) { Application.DoEvents(); throw; }
                 finally { appEnded.Set(); }
             });
         }

@@ -45,13 +45,13 @@ namespace EvnoVan.Tests
             return appSettings;
         }
 
-        private static void AssertNewAppInstalled(AppSettingsForm appSettings)
+        private static void AssertNewAppInstalled(AppSettingsForm appSettings, params string[] listed)
         {
             Assert.Equal(Text(Properties.Resources.DownloadAndInstallQuery, "Sample App"), Device.Answer(DialogResult.Yes));
             Assert.Equal(Text(Properties.Resources.UpdateReadyForInstall, "Sample App"), Device.Answer(DialogResult.OK));
             Device.WaitClosed(appSettings);
             Assert.Equal(DialogResult.Yes, appSettings.DialogResult);
-            Device.AssertListed(Device.Wait<MainFormNoTouch>(), "Sample App 1.0", "Mail 2.0");
+            Device.AssertListed(Device.Wait<MainFormNoTouch>(), listed);
             Assert.True(File.Exists("/Program Files/Sample App/1.0.txt"));
             string bootstrap = File.ReadAllText("/My Documents/bootstrap.nts");
             Assert.Contains("<item name='devPuserid'><text>bob</text></item>\r\n<item name='devPprimary'><text>apps.example</text></item>\r\n" +
@@ -69,7 +69,22 @@ namespace EvnoVan.Tests
                 device.StartService();
                 device.StartApp();
                 Device.Click(Device.Wait<MainFormNoTouch>(), 0, 2);
-                AssertNewAppInstalled(EnterServer("https://apps.example:8443/servlet/sync"));
+                AssertNewAppInstalled(EnterServer("https://apps.example:8443/servlet/sync"), "Sample App 1.0", "Mail 2.0");
+            }
+        }
+
+        [Fact]
+        public void InstallAnApplicationFromTheFirstStartLeavesTheControllerFreeForTheNextCheck()
+        {
+            using (Device device = new Device())
+            {
+                OfferSample(device, "1.0");
+                device.StartService();
+                device.StartApp();
+                Device.Click(Device.Wait<TextBoxForm>(), 1); // Next
+                AssertNewAppInstalled(EnterServer("https://apps.example:8443/servlet/sync"), "Sample App 1.0");
+                Device.Click(Device.Wait<MainFormNoTouch>(), 0, 0);
+                Assert.Equal(Text(Properties.Resources.NoUpdateFound, "Sample App"), Device.Answer(DialogResult.OK));
             }
         }
 
