@@ -82,9 +82,6 @@ namespace EvnoVan
             {
                 if (webResponse.Headers.Keys[i].ToLower().Equals("set-cookie"))
                 {
-                    // remove all cookies for the host
-                    DeleteCookies(hostName);
-
                     // add cookie map for host if not present
                     if (!CookieValues.ContainsKey(hostName))
                     {

@@ -19,19 +19,26 @@ namespace EvnoVan.Tests
             listener.Start();
             ThreadPool.QueueUserWorkItem(state =>
             {
-                HttpListenerContext context = listener.GetContext();
-                context.Response.Headers.Add("Set-Cookie", "LtpaToken2=abc; Path=/; HttpOnly, lang=en");
-                context.Response.Close();
+                // a later response sets one cookie more, and keeps the session's
+                foreach (string setCookie in new[] { "LtpaToken2=abc; Path=/; HttpOnly, lang=en", "lang=de" })
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    context.Response.Headers.Add("Set-Cookie", setCookie);
+                    context.Response.Close();
+                }
             });
             CookieMap cookies = new CookieMap();
-            using (HttpWebResponse response = (HttpWebResponse)WebRequest.Create("http://127.0.0.1:18391/").GetResponse())
+            for (int i = 0; i < 2; i++)
             {
-                cookies.StoreCookiesFromResponse("host", response);
+                using (HttpWebResponse response = (HttpWebResponse)WebRequest.Create("http://127.0.0.1:18391/").GetResponse())
+                {
+                    cookies.StoreCookiesFromResponse("host", response);
+                }
             }
             listener.Stop();
             HttpWebRequest next = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:18391/");
             Assert.True(cookies.PutCookiesInRequest("host", next));
-            Assert.Equal("LtpaToken2=abc; $Path=\"/\"; lang=en; $Path=\"/\";", next.Headers["Cookie"].Trim());
+            Assert.Equal("LtpaToken2=abc; $Path=\"/\"; lang=de; $Path=\"/\";", next.Headers["Cookie"].Trim());
             Assert.False(cookies.PutCookiesInRequest("other", (HttpWebRequest)WebRequest.Create("http://127.0.0.1:18391/")));
         }
 
