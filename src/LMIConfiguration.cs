@@ -303,12 +303,14 @@ namespace EvnoVan
                         // Null characters at either end of the registry string are stripped before
                         // use.
                         string serverBuffer = serverFromRegistry.Trim('\0');
-                        // The port is appended only when it differs from the scheme's default. For
-                        // example, SSL on with 8443 gives "host:8443", while SSL off with 80
-                        // leaves "host" unchanged.
+                        // The port is added after the host only when it differs from the scheme's
+                        // default. For example, SSL on with 8443 gives "host:8443/servlet" from
+                        // "host/servlet", while SSL off with 80 leaves "host" unchanged.
                         if ((sslEnabled && port != 443) || (!sslEnabled && port != 80))
                         {
-                            serverBuffer = serverBuffer + ":" + port;
+                            int hostIndex = serverBuffer.IndexOf("://") < 0 ? 0 : serverBuffer.IndexOf("://") + 3;
+                            int pathIndex = serverBuffer.IndexOf('/', hostIndex);
+                            serverBuffer = pathIndex > -1 ? serverBuffer.Insert(pathIndex, ":" + port) : serverBuffer + ":" + port;
                         }
                         Util.Trace("CheckForOldTraveler - Setting running appData server to {0}", serverBuffer);
                         ad.server = String.Copy(serverBuffer);

@@ -195,13 +195,19 @@ namespace EvnoVan.Tests
         }
 
         [Fact]
-        public void TheOldClientsDefaultPortIsLeftOut()
+        public void TheOldClientsPortGoesBeforeItsPathAndItsDefaultPortIsLeftOut()
         {
             using (Device device = new Device())
             {
                 InstallOldTraveler("0", 80, "pw");
                 new LMIConfiguration().CheckForOldTraveler();
                 Assert.DoesNotContain("Port=", Decrypted(@"\EvnoVan\appConfig\traveler.properties"));
+
+                Registry.SetValue(Traveler + @"\Sync", "Server", "traveler.example/servlet/traveler");
+                Registry.SetValue(Traveler + @"\Sync", "HTTPPort", 8080);
+                new LMIConfiguration().CheckForOldTraveler();
+                Assert.Contains("Port=8080\nDocPath=/servlet/traveler\nServer=traveler.example\n",
+                    Decrypted(@"\EvnoVan\appConfig\traveler.properties"));
             }
         }
 
