@@ -478,7 +478,10 @@ namespace EvnoVan
                                     }
                                     else
                                     {
-                                        DisplayErrorInForeground(Properties.Resources.ErrorInstalling, appData.isUserAction);
+                                        if (appData.isUserAction)
+                                        {
+                                            this.mainForm.BringToForeground();
+                                        }
                                         DialogResult dr = MessageBox.Show(Properties.Resources.ErrorInstalling,
                                             Properties.Resources.EvnoVan,
                                             MessageBoxButtons.RetryCancel,
@@ -486,6 +489,10 @@ namespace EvnoVan
                                             MessageBoxDefaultButton.Button1);
                                         if (dr == DialogResult.Cancel)
                                         {
+                                            if (File.Exists(Util.getCurDLFile()))
+                                            {
+                                                File.Delete(Util.getCurDLFile());
+                                            }
                                             break;
                                         }
                                     }
@@ -563,11 +570,12 @@ namespace EvnoVan
                 try
                 {
                     Util.Trace("InstallApp - " + Constants.PROCESS_WCELOAD + " \"" + path + "\"");
-                    Process proc = Process.Start(Constants.PROCESS_WCELOAD, "\"" + path + "\"");
+                    using (Process proc = Process.Start(Constants.PROCESS_WCELOAD, "\"" + path + "\""))
+                    {
+                        proc.WaitForExit();
 
-                    proc.WaitForExit();
-
-                    exitCode = proc.ExitCode;
+                        exitCode = proc.ExitCode;
+                    }
                 }
                 catch (System.ComponentModel.Win32Exception e)
                 {
@@ -598,7 +606,8 @@ namespace EvnoVan
                 rc = false;
             }
 
-            if (!String.IsNullOrEmpty(path))
+            // a package that failed to install is kept for a retry
+            if (rc == true && !String.IsNullOrEmpty(path))
             {
                 File.Delete(path);
             }

@@ -102,16 +102,26 @@ namespace EvnoVan.Tests
             {
                 OfferSample(device, "2.0");
                 MainFormNoTouch main = StartWithSample(device);
+                string path = Environment.GetEnvironmentVariable("PATH");
                 Device.RemoveInstaller();
                 Device.Click(main, 0, 0);
                 Device.Answer(DialogResult.Yes);
                 Device.Answer(DialogResult.OK); // ready for install
-                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.OK));
-                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Retry));
-                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.OK));
-                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Cancel));
+                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Cancel)); // told once
                 AssertUpdateDeferred(device);
+                Assert.Empty(Directory.GetFiles("/EvnoVan/Downloads"));
                 Device.AssertListed(main, "Sample App 1.0");
+
+                // the package is kept for the retry, which finds the installer back
+                OfferSample(device, "3.0");
+                Device.Click(main, 0, 0);
+                Device.Answer(DialogResult.Yes);
+                Device.Answer(DialogResult.OK);
+                Assert.Equal(Properties.Resources.ErrorInstalling,
+                    Device.Answer(DialogResult.Retry, () => Environment.SetEnvironmentVariable("PATH", path)));
+                Device.AssertListed(main, "Sample App 3.0");
+                Assert.True(File.Exists("/Program Files/Sample App/3.0.txt"));
+                Device.RemoveInstaller();
 
                 // a new app that can't be installed is not kept
                 device.Offer("new.example", "notes", "AppName=Notes\nVersion=1.0", "Program Files/Notes/1.0.txt");
@@ -119,11 +129,10 @@ namespace EvnoVan.Tests
                 EnterServer("http://new.example/");
                 Device.Answer(DialogResult.Yes);
                 Device.Answer(DialogResult.OK); // ready for install
-                Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.OK));
                 Assert.Equal(Properties.Resources.ErrorInstalling, Device.Answer(DialogResult.Cancel));
                 Device.WaitFor(() => !File.Exists("/EvnoVan/appConfig/notes.properties"), "the new app's file to go");
                 Device.Click(Device.Wait<AppSettingsForm>(), 1);
-                Device.AssertListed(main, "Sample App 1.0");
+                Device.AssertListed(main, "Sample App 3.0");
             }
         }
     }
