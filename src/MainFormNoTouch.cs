@@ -374,7 +374,8 @@ namespace EvnoVan
 			ProgressDialogForm.UpdateStatusTextCallback showProgress = progressDialogForm.UpdateText;
 			Invoke(showProgress, false, false, Properties.Resources.Uninstalling);
 						
-			ListViewItem app = appsListView.Items[appsListView.SelectedIndices[0]];
+			// the list is read on the UI thread
+			ListViewItem app = (ListViewItem)Invoke(new Func<ListViewItem>(() => appsListView.Items[appsListView.SelectedIndices[0]]));
 			String appName = app.Text;
 
 			// This document removes Traveler only.
