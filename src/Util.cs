@@ -226,7 +226,7 @@ namespace EvnoVan
                 int path_index = host.IndexOf('/', 0);
                 String portText = "";
                 String pathText = "";
-                if (port_index > -1 && path_index > -1)
+                if (port_index > -1 && path_index > port_index)
                 {
                     portText = host.Substring(port_index + 1, path_index - port_index - 1);
                     pathText = host.Substring(path_index);
