@@ -94,10 +94,16 @@ namespace EvnoVan
                         AppData ad = Util.EncryptedFileToAppData(@"\EvnoVan\appConfig", fi.Name);
                         ad.configFile = fi.Name;
                         Util.Trace("RefreshAllApps - Adding app " + ad.name + " to array");
-                        // Hashtable.Add throws if a second file yields the same name. The catch
-                        // below then ends the whole loop, so files after it are not loaded, while
-                        // entries added before it stay in the table.
-                        this.appDataTable.Add(ad.name, ad);
+                        // Hashtable.Add throws if a second file yields the same name, or none when
+                        // the file could not be read; that file is skipped and the rest still load.
+                        try
+                        {
+                            this.appDataTable.Add(ad.name, ad);
+                        }
+                        catch (Exception ex)
+                        {
+                            Util.Trace("RefreshAllApps - skipping {0} e = {1}", fi.Name, ex.ToString());
+                        }
                     }
                 } // end loop through files
             }
@@ -407,10 +413,12 @@ namespace EvnoVan
                     serverUri.Port,
                     serverUri.Port,
                     serverUri.PathAndQuery);
-                TextWriter writer = new StreamWriter(@"\My Documents\bootstrap.nts");
-                writer.Write(bootstrapData);
-                // Close flushes the buffered text to the file.
-                writer.Close();
+                // Disposing the writer flushes the buffered text to the file and closes it, also
+                // when Write throws.
+                using (TextWriter writer = new StreamWriter(@"\My Documents\bootstrap.nts"))
+                {
+                    writer.Write(bootstrapData);
+                }
             }
             catch (Exception e)
             {
