@@ -61,20 +61,23 @@ namespace EvnoVan
 
         public void WakeUp()
         {
-            if (statusCode == STATUS_UPDATE_AVAILABLE && inProgress == true)
+            lock (locker)
             {
-                if (statusVar == VAR_UPDATE_AVAILABLE)
+                if (statusCode == STATUS_UPDATE_AVAILABLE && inProgress == true)
                 {
-                    //queue up event for later
-                    queuedProp = Util.getCurPropFile();
-                    queued = true;
-                    Util.Trace("ThreadJob - queuing next update ({0})", queuedProp);
+                    if (statusVar == VAR_UPDATE_AVAILABLE)
+                    {
+                        //queue up event for later
+                        queuedProp = Util.getCurPropFile();
+                        queued = true;
+                        Util.Trace("ThreadJob - queuing next update ({0})", queuedProp);
+                    }
                 }
-            }
-            else if (appData != null || (statusCode == STATUS_UPDATE_AVAILABLE && statusVar == VAR_UPDATE_AVAILABLE && inProgress == false))
-            {
-                Util.Trace("ThreadJob - Wake up");
-                waitHandle.Set();
+                else if (appData != null || (statusCode == STATUS_UPDATE_AVAILABLE && statusVar == VAR_UPDATE_AVAILABLE && inProgress == false))
+                {
+                    Util.Trace("ThreadJob - Wake up");
+                    waitHandle.Set();
+                }
             }
         }
 
@@ -99,7 +102,14 @@ namespace EvnoVan
                 }
                 else
                 {
-                    waitHandle.Reset();
+                    // only a wake-up left from the last job is dropped, not a request that came after it
+                    lock (locker)
+                    {
+                        if (appData == null && !(statusCode == STATUS_UPDATE_AVAILABLE && statusVar == VAR_UPDATE_AVAILABLE))
+                        {
+                            waitHandle.Reset();
+                        }
+                    }
                     Sleep("end of thread");
                     prop = Util.getCurPropFile();
                 }
