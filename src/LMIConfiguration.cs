@@ -314,8 +314,8 @@ namespace EvnoVan
                         // "host/servlet", while SSL off with 80 leaves "host" unchanged.
                         if ((sslEnabled && port != 443) || (!sslEnabled && port != 80))
                         {
-                            int hostIndex = serverBuffer.IndexOf("://") < 0 ? 0 : serverBuffer.IndexOf("://") + 3;
-                            int pathIndex = serverBuffer.IndexOf('/', hostIndex);
+                            int schemeIndex = serverBuffer.IndexOf("://");
+                            int pathIndex = serverBuffer.IndexOf('/', schemeIndex < 0 ? 0 : schemeIndex + 3);
                             serverBuffer = pathIndex > -1 ? serverBuffer.Insert(pathIndex, ":" + port) : serverBuffer + ":" + port;
                         }
                         Util.Trace("CheckForOldTraveler - Setting running appData server to {0}", serverBuffer);
