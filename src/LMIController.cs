@@ -499,9 +499,10 @@ namespace EvnoVan
                                             MessageBoxDefaultButton.Button1);
                                         if (dr == DialogResult.Cancel)
                                         {
-                                            if (File.Exists(Util.getCurDLFile()))
+                                            String package = Util.getCurDLFile();
+                                            if (File.Exists(package))
                                             {
-                                                File.Delete(Util.getCurDLFile());
+                                                File.Delete(package);
                                             }
                                             break;
                                         }
