@@ -16,11 +16,11 @@ namespace EvnoVan
         private const int WM_LMI_CANCEL_UPDATE = 1029;
 
         // status codes reported by the service
-        private const int STATUS_USER_CANCELED_UPDATE = 1029;
-        private const int STATUS_UPDATE_AVAILABLE = 1032;
-        private const int STATUS_DOWNLOAD_STATUS = 1033;
-        private const int STATUS_DOWNLOAD_DONE = 1034;
-        private const int STATUS_CONNECT_TIMEOUT = 1035;
+        internal const int STATUS_USER_CANCELED_UPDATE = 1029;
+        internal const int STATUS_UPDATE_AVAILABLE = 1032;
+        internal const int STATUS_DOWNLOAD_STATUS = 1033;
+        internal const int STATUS_DOWNLOAD_DONE = 1034;
+        internal const int STATUS_CONNECT_TIMEOUT = 1035;
 
         // status values reported by the service
         private const int VAR_UPDATE_NOT_AVAILABLE = 0;

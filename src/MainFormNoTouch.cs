@@ -573,27 +573,27 @@ namespace EvnoVan
 				int theMessage = msg.Msg;
 				switch (theMessage)
 				{
-					case 1032: // WM_LMI_UPDATE_STATUS
+					case LMIController.STATUS_UPDATE_AVAILABLE: // WM_LMI_UPDATE_STATUS
 						form.controller.statusVar = (int) msg.WParam;
 						form.controller.statusCode = msg.Msg;
 						Util.Trace("WndProc - received WM_LMI_UPDATE_STATUS ({0})", form.controller.statusVar);
 						form.controller.WakeUp();
 						break;
 
-					case 1034: // WM_LMI_DOWNLOAD_COMPLETE
+					case LMIController.STATUS_DOWNLOAD_DONE: // WM_LMI_DOWNLOAD_COMPLETE
 						Util.Trace("WndProc - received WM_LMI_DOWNLOAD_COMPLETE");
 						form.controller.statusCode = msg.Msg;
 						form.controller.WakeUp();
 						break;
 
-					case 1033: // WM_LMI_DOWNLOAD_PERCENT
+					case LMIController.STATUS_DOWNLOAD_STATUS: // WM_LMI_DOWNLOAD_PERCENT
 						form.controller.statusVar = (int) msg.WParam;
 						form.controller.statusCode = msg.Msg;
 						Util.Trace("WndProc - received WM_LMI_DOWNLOAD_PERCENT ({0})", form.controller.statusVar);
 						form.controller.WakeUp();
 						break;
 
-					case 1035: // WM_LMI_ERROR
+					case LMIController.STATUS_CONNECT_TIMEOUT: // WM_LMI_ERROR
 						form.controller.statusVar = (int) msg.WParam;
 						form.controller.statusCode = msg.Msg;
 						Util.Trace("WndProc - received WM_LMI_ERROR ({0})", form.controller.statusVar);

@@ -118,7 +118,7 @@ namespace EvnoVan
             // cancel the progress
             if ((menuItem2.Text != "")){
                 this.DialogResult = DialogResult.Cancel;
-                mainForm.controller.statusCode = 1029;
+                mainForm.controller.statusCode = LMIController.STATUS_USER_CANCELED_UPDATE;
                 mainForm.controller.WakeUp();
                 this.Hide();
             }
