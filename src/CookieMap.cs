@@ -113,8 +113,7 @@ namespace EvnoVan
             }
             else
             {
-		        string[] stringArray = { rawCookieData };
-                cookieArray = stringArray;
+                cookieArray = new string[] { rawCookieData };
             }
 
             // loop over cookies

@@ -371,8 +371,7 @@ namespace EvnoVan
 		{
 			// Show the progress indicator to the user before the uninstall
 			Invoke(new ShowProgressCallback(ShowProgress));
-			ProgressDialogForm.UpdateStatusTextCallback showProgress = progressDialogForm.UpdateText;
-			Invoke(showProgress, false, false, Properties.Resources.Uninstalling);
+			Invoke(new ProgressDialogForm.UpdateStatusTextCallback(progressDialogForm.UpdateText), false, false, Properties.Resources.Uninstalling);
 						
 			// the list is read on the UI thread
 			ListViewItem app = (ListViewItem)Invoke(new Func<ListViewItem>(() => appsListView.Items[appsListView.SelectedIndices[0]]));
@@ -570,8 +569,7 @@ namespace EvnoVan
 
 			protected override void WndProc(ref Microsoft.WindowsCE.Forms.Message msg)
 			{
-				int theMessage = msg.Msg;
-				switch (theMessage)
+				switch (msg.Msg)
 				{
 					case LMIController.STATUS_UPDATE_AVAILABLE: // WM_LMI_UPDATE_STATUS
 						form.controller.statusVar = (int) msg.WParam;
@@ -607,11 +605,7 @@ namespace EvnoVan
 
 					// On WM_SETTINGCHANGE, adjust to new orientation
 					case 0x001A:
-						IntPtr wParam = msg.WParam;
-		
-						int settingChange = wParam.ToInt32();
-	
-						if (settingChange == 0x3002)
+						if (msg.WParam.ToInt32() == 0x3002)
 							ResizeColumns();
 						break;
 				}

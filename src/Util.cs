@@ -387,8 +387,7 @@ namespace EvnoVan
         public static String[] getTrustedIssuer()
         {
             String key = Microsoft.Win32.Registry.LocalMachine + @"\Software\IBM\Lotus\Notes Traveler\Security";
-            String[] value = (String[])Microsoft.Win32.Registry.GetValue(key, "TrustedIssuer", null);
-            return value;
+            return (String[])Microsoft.Win32.Registry.GetValue(key, "TrustedIssuer", null);
         }
 
         public static void setTrustedIssuer(String value)
