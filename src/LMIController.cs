@@ -591,7 +591,7 @@ namespace EvnoVan
                 catch (System.ComponentModel.Win32Exception e)
                 {
                     int errorCode = e.NativeErrorCode;
-                    Util.Trace("DownloadApp - e.code = {0} e.Message = {1} e = {2}", errorCode, e.Message, e.ToString());
+                    Util.Trace("InstallApp - e.code = {0} e.Message = {1} e = {2}", errorCode, e.Message, e.ToString());
 
                     // SPECIAL CASE: treat Lotus Traveler as installed if its executable exists.
                     if (appData.name == "Lotus Traveler" && System.IO.File.Exists("\\Windows\\LotusTraveler.exe"))
